@@ -28,7 +28,7 @@ public sealed class DeploymentSettings
         public string TenantId { get; set; } = "";
         public string InnsiktScope { get; set; } = "";
 
-        public bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId) && !string.IsNullOrWhiteSpace(TenantId)
-            && !string.IsNullOrWhiteSpace(InnsiktScope);
+        public bool IsConfigured => !string.IsNullOrWhiteSpace(this.ClientId) && !string.IsNullOrWhiteSpace(this.TenantId)
+            && !string.IsNullOrWhiteSpace(this.InnsiktScope);
     }
 }
