@@ -2,16 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-
 using System.Windows;
-
 using System.Windows.Controls;
-
 using System.Windows.Input;
-
 using System.Windows.Threading;
 using RenreTia.Projects.V2;
 using Wpf.Ui.Appearance;
@@ -190,14 +184,14 @@ public partial class SearchWindow
                 var otherCount = ProjectSearch.Search(app.Catalog.Items.Where(p => p.Kind == other), query, MaxResults).Count;
                 ListHeader.Text = otherCount <= 0
                     ? "Ingen treff"
-                    : $"Ingen {Noun(kind)} – {(otherCount == MaxResults ? "50+" : otherCount.ToString())} treff i {(other == ProjectKind.Offer ? "Tilbud" : "Oppdrag")} (Ctrl+Tab)";
+                    : $"Ingen {Noun(kind)} – {(otherCount == MaxResults ? $"{MaxResults}+" : otherCount.ToString())} treff i {(other == ProjectKind.Offer ? "Tilbud" : "Oppdrag")} (Ctrl+Tab)";
             }
             else
             {
                 ListHeader.Text = items.Count switch
                 {
                     1 => "1 " + Noun(kind),
-                    MaxResults => "50+ treff – skriv mer for å snevre inn",
+                    MaxResults => $"{MaxResults}+ treff – skriv mer for å snevre inn",
                     _ => $"{items.Count} {Noun(kind)}",
                 };
             }
