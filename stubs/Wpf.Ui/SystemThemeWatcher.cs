@@ -6,5 +6,5 @@ namespace Wpf.Ui.Appearance;
 public static class SystemThemeWatcher
 {
     /// <summary>The real one keeps the window's theme in step with Windows; this one leaves it as it is.</summary>
-    public static Window Watch(Window window) => window;
+    public static void Watch(Window window) { }
 }

@@ -22,7 +22,7 @@ public partial class SettingsWindow
     {
         this.app = app;
         this.InitializeComponent();
-        _ = SystemThemeWatcher.Watch(this);
+        SystemThemeWatcher.Watch(this);
 
         var s = app.Settings;
         _ = HotkeyGesture.TryParse(s.Hotkey, out gesture);
@@ -71,7 +71,7 @@ public partial class SettingsWindow
         }
 
         var pressed = new HotkeyGesture(modifiers, key);
-        if (sender == (object)this.OffersHotkeyBox)
+        if (sender == this.OffersHotkeyBox)
         {
             this.OffersHotkeyBox.Text = (this.offersGesture = pressed).ToString();
         }
